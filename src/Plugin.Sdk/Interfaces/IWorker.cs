@@ -1,0 +1,9 @@
+namespace Plugin.Sdk.Interfaces
+{
+    /// <summary>
+    /// Фоновый обработчик плагина
+    /// </summary>
+    public interface IWorker
+    {
+    }
+}
