@@ -1,6 +1,8 @@
 using Client.MasterDelivery;
 using Client.MasterDelivery.Models;
 using LazyCache;
+using LazyCache.Providers;
+using Microsoft.Extensions.Caching.Memory;
 using Plugin.App.Services;
 using Plugin.App.Workers;
 using Plugin.Sdk.Services;
@@ -24,8 +26,9 @@ namespace Plugin.App
             var configurationService = new BaseConfigurationService<MasterDeliveryConfig>(Path.Combine(folder, "MasterDelivery.json"));
             var operations = PluginContext.Operations;
             var credentials = operations.GetCredentials();
+            var cache = new CachingService(new MemoryCacheProvider(new MemoryCache(new MemoryCacheOptions())));
 
-            _worker = new MasterDeliveryOrderWorker(logger, new MasterDeliveryClient(configurationService.Get()), new CachingService(),
+            _worker = new MasterDeliveryOrderWorker(logger, new MasterDeliveryClient(configurationService.Get()), cache,
                 new MDOrderStackService(logger, operations, credentials, PluginContext.Notifications),
                 operations, credentials, configurationService);
         }
