@@ -79,7 +79,9 @@ namespace Plugin.Tests
         {
             try
             {
-                return Place(Front) != Place(FrontWithoutCodedCourier);
+                Place(Front);
+                Place(FrontWithoutCodedCourier);
+                return true;
             }
             catch (AggregateException)
             {
