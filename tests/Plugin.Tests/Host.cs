@@ -25,6 +25,7 @@ namespace Plugin.Tests
         public static readonly InMemoryFront FrontWithoutCodedCourier = new InMemoryFront("KZN01", "Курьер Петров");
         public static readonly InMemoryFront Front = new InMemoryFront("MSK01", "Курьер MSK01");
         public static readonly MasterDeliveryPlugin PluginWithoutPlace;
+        public static readonly string SettingsPath = Path.Combine(AppContext.BaseDirectory, "MasterDelivery.json");
 
         static Host()
         {
@@ -38,7 +39,7 @@ namespace Plugin.Tests
         }
 
         public static void WriteSettings(List<string> paymentTypes, List<string> deliverySources) =>
-            File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "MasterDelivery.json"), JsonSerializer.Serialize(
+            File.WriteAllText(SettingsPath, JsonSerializer.Serialize(
                 new MasterDeliveryConfig { Url = Url, PaymentTypes = paymentTypes, DeliverySources = deliverySources }));
 
         public static Guid Place(InMemoryFront front) =>

@@ -146,8 +146,10 @@ namespace Plugin.Tests
     public class Settings
     {
         [Fact]
-        public async Task EditedSettingsApplyAtNextPoll()
+        public async Task EditedSettingsApplyAtNextPoll_EvenAfterHalfWrittenSave()
         {
+            File.WriteAllText(Host.SettingsPath, "{\"PaymentTypes\": [");
+            await Task.Delay(TimeSpan.FromSeconds(3));
             Host.WriteSettings(new List<string> { "Online" }, new List<string> { "Сайт" });
             await Task.Delay(TimeSpan.FromSeconds(3));
             var order = Host.Front.CreateDelivery(1000, "Сайт", new PaymentItem(Host.Front.PaymentTypes[1], PaymentStatus.NotPaid, 300));

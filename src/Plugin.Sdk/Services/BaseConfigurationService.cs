@@ -20,7 +20,12 @@ namespace Plugin.Sdk.Services
                 .Select(eventName => Observable.FromEventPattern(_watcher, eventName))
                 .Merge()
                 .Throttle(TimeSpan.FromSeconds(1))
-                .Select(_ => Get());
+                // Файл, записанный не до конца, не читается: выдаем null и ждем следующего изменения
+                .Select(_ =>
+                {
+                    try { return Get(); }
+                    catch (Exception e) when (e is JsonException or IOException) { return default; }
+                });
         }
 
         public IObservable<T> Changed { get; }
