@@ -229,7 +229,7 @@ namespace Plugin.App.Workers
         
         private Courier SetCourierToOrder(MasterDeliveryOrder orderData, IDeliveryOrder order)
         {
-            var mdOrderData = _client.GetCourier(orderData.MasterDeliveryId.Value) ?? _emptyCourier;
+            var courier = _client.GetCourier(orderData.MasterDeliveryId.Value) ?? _emptyCourier;
 
             if (order.DeliveryStatus.Equals(DeliveryStatus.New))
             {
@@ -244,14 +244,14 @@ namespace Plugin.App.Workers
                 }
             }
             
-            if (!orderData.CourierId.Equals(mdOrderData?.CourierId))
+            if (!orderData.CourierId.Equals(courier?.CourierId))
             {
                 _logger?.Information("На заказ [{OrderNum}:{OrderId}] был назначен курьер {CourierName}, тел: {PhoneNumber}",
-                    order.Number, order.Id, mdOrderData.CourierName, mdOrderData.PhoneNumber);
-                _orderStackService.ChangeStatus(orderData.NewObject(courierId: mdOrderData?.CourierId ?? Guid.Empty));
+                    order.Number, order.Id, courier.CourierName, courier.PhoneNumber);
+                _orderStackService.ChangeStatus(orderData.NewObject(courierId: courier?.CourierId ?? Guid.Empty));
             }
 
-            return mdOrderData;
+            return courier;
         }
 
         private void CourierAcceptedHandler(IReadOnlyList<MasterDeliveryOrder> deliveryOrders)
@@ -275,14 +275,14 @@ namespace Plugin.App.Workers
                         continue;
 
                     var status = _client.CheckOrderStatus(orderData.MasterDeliveryId.Value);
-                    Courier mdOrderData = null;
+                    Courier courier = null;
                     
                     if (status.Equals(StatusOrder.CourierAccepted))
-                        mdOrderData = SetCourierToOrder(orderData, order);
+                        courier = SetCourierToOrder(orderData, order);
 
                     _orderStackService.ChangeStatus(orderData.NewObject(
                             masterDeliveryStatus: status, orderStatus: order.DeliveryStatus,
-                            courierId: mdOrderData?.CourierId));
+                            courierId: courier?.CourierId));
                 }
                 catch (EntityNotFoundException nfEx)
                 {
@@ -332,12 +332,12 @@ namespace Plugin.App.Workers
                         if (order.DeliveryStatus.Equals(DeliveryStatus.Waiting))
                         {
                             var courierCache = _operationService.GetCourier(_cache, _logger);
-                            var deparetmenteCode = _operationService.GetDepartmentCode(_cache);
+                            var departmentCode = _operationService.GetDepartmentCode(_cache);
 
-                            if (!courierCache.Name.Contains(deparetmenteCode))
+                            if (!courierCache.Name.Contains(departmentCode))
                             {
                                 _orderStackService.ChangeDeliveryProblem(orderData.IikoDeliveryOrderId,
-                                    $"[NotFoundCourier] Не удалось найти курьера {deparetmenteCode}");
+                                    $"[NotFoundCourier] Не удалось найти курьера {departmentCode}");
                                 order = _operationService.GetDeliveryOrderById(order.Id);
                             }
                             _operationService.ChangeDeliveryCourier(true, order, courierCache, _credentials);
