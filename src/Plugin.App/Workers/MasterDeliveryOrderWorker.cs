@@ -26,7 +26,6 @@ using Resto.Front.Api.Extensions;
 using Resto.Front.Api.Data.Payments;
 using Resto.Front.Api.Data.Organization;
 using ICredentials = Resto.Front.Api.Data.Security.ICredentials;
-using Reactive = System.Reactive;
 using Resto.Front.Api.Exceptions;
 using Serilog;
 
@@ -60,10 +59,10 @@ namespace Plugin.App.Workers
             CourierName = "Unknown Courier"
         };
         
-        private readonly System.Reactive.Disposables.CompositeDisposable _disposable = new System.Reactive.Disposables.CompositeDisposable();
+        private readonly CompositeDisposable _disposable = new CompositeDisposable();
 
         public MasterDeliveryOrderWorker(ILogger logger, IMasterDeliveryClient client, IAppCache cache, IMDOrderStackService orderStackService,
-                                         IOperationService operationService, ICredentials credentials, BaseConfigurationService<Client.MasterDelivery.Models.MasterDeliveryConfig> configurationService)
+                                         IOperationService operationService, ICredentials credentials, BaseConfigurationService<MasterDeliveryConfig> configurationService)
         {
             _logger = logger;
             _client = client;
@@ -108,7 +107,7 @@ namespace Plugin.App.Workers
 
                 });
 
-            System.Reactive.Linq.Observable.Interval(TimeSpan.FromSeconds(30))
+            Observable.Interval(TimeSpan.FromSeconds(30))
                 .Subscribe(_ =>
                 {
                     foreach (var orderHandler in _orderHandlers)
@@ -483,7 +482,7 @@ namespace Plugin.App.Workers
                     
                     if (order.DeliveryStatus.Equals(DeliveryStatus.New))
                     {
-                        if (order.Payments.Any(q => q.Status.Equals(Resto.Front.Api.Data.Orders.PaymentStatus.Paid)))
+                        if (order.Payments.Any(q => q.Status.Equals(PaymentStatus.Paid)))
                         {
                             _orderStackService.ChangeDeliveryProblem(orderData.IikoDeliveryOrderId,"ЗАКАЗ ОТМЕНЕН: " + mdOrder?.CancelReason);
                         }
@@ -577,7 +576,7 @@ namespace Plugin.App.Workers
                         nameof(IsCancelledOrder), order.Number, order.Id, orderData.MasterDeliveryId,
                         order.DeliveryStatus, orderData.MasterDeliveryStatus);
                     return _orderStackService.ChangeStatus(orderData.NewObject(
-                                                   masterDeliveryStatus: Client.MasterDelivery.Enums.StatusOrder.CanceledByRejection, 
+                                                   masterDeliveryStatus: StatusOrder.CanceledByRejection, 
                                                    orderStatus: DeliveryStatus.Cancelled));
                 }
 
